@@ -1,0 +1,11 @@
+using System.Net.Http;
+using System.Text.Json;
+using Avalonia;
+using Avalonia.Data.Converters;
+
+namespace QuareVik;
+
+public static class TabConv
+{
+    public static readonly IValueConverter Is = new FuncValueConverter<int, string, bool>((tab, p) => p != null && int.TryParse(p, out int n) && n == tab);
+}
