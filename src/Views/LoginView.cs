@@ -31,7 +31,7 @@ public partial class LoginView : UserControl
         // password is rejected.
         if (!email.Contains('@') || password.Length < 8)
         {
-            Model.Flash("Проверьте почту и пароль (от 8 символов)", err: true);
+            Model.Flash("Проверьте почту и пароль (от 8 символов)", error: true);
             return;
         }
 

@@ -69,7 +69,7 @@ public partial class MoreView : UserControl
     {
         var r = Model.Referral;
         if (r == null) return;
-        var clip = GetTopLevel(this)?.Clipboard;
+        var clip = TopLevel.GetTopLevel(this)?.Clipboard;
         if (clip != null)
         {
             await clip.SetTextAsync(r.link);
