@@ -16,7 +16,8 @@ namespace QuareVik;
 
 public static class Api
 {
-    public const string Base = "https://api.example";
+    // QUAREVIK_API points a run at another host, e.g. the stand-in in stubs/
+    public static readonly string Base = Environment.GetEnvironmentVariable("QUAREVIK_API") ?? "https://api.example";
     static readonly HttpClient http = new() { Timeout = TimeSpan.FromSeconds(30) };
     static readonly JsonSerializerOptions json = new() { PropertyNameCaseInsensitive = true };
 

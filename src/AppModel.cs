@@ -446,7 +446,7 @@ public partial class AppModel : ObservableObject
         {
             try
             {
-                var body = await probeClient.GetStringAsync("https://quarevik.com/api/v1/ip");
+                var body = await probeClient.GetStringAsync(Api.Base + "/api/v1/ip");
                 if (body.Contains("\"exit\":\"")) return true;   // наш сервер видит реальный адрес за цепью
             }
             catch { }
