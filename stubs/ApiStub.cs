@@ -249,6 +249,10 @@ public sealed class ApiStub
             url = Base(r) + "/download/QuareVik-Setup.exe", notes = "Исправления и улучшения",
         }));
         v1.MapGet("/ip", (HttpContext c) => Results.Json(new { exit = c.Connection.RemoteIpAddress?.ToString() ?? IPAddress.None.ToString() }));
+        // the offered build: an installer-sized file with the Windows executable mark, made in memory
+        var setup = new byte[1_000_000];
+        "MZ"u8.CopyTo(setup);
+        app.MapGet("/download/QuareVik-Setup.exe", () => Results.File(setup, "application/octet-stream"));
         // a payment page without a way to pay: the billing stand-in never takes money
         app.MapGet("/checkout/{*rest}", () => Results.Text("Оплата недоступна: заказ ожидает оплаты", "text/plain; charset=utf-8"));
     }
