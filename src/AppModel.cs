@@ -53,6 +53,7 @@ public partial class AppModel : ObservableObject
     /// back to 0 once the order is paid, cancelled or expired.
     /// </summary>
     int pendingOrder;
+    int connectRun;   // растёт с каждым Connect и Disconnect: прежняя попытка подключения видит, что её сменили
 
     public ObservableCollection<ServerProfile> Profiles { get; } = new();
     public ObservableCollection<Plan> Plans { get; } = new();
@@ -399,6 +400,7 @@ public partial class AppModel : ObservableObject
         // Without a subscription the UI switches to the subscription tab.
         if (!Active) { Error = "Нужна активная подписка"; Tab = 1; return; }
 
+        var run = ++connectRun;
         VpnState = "connecting";
         VpnError = null;
         var candidates = SmartOrder(p);
@@ -412,6 +414,8 @@ public partial class AppModel : ObservableObject
                 await Core.Connect(c);
                 if (await Probe())
                 {
+                    // A Disconnect meanwhile also stops the chain just started; a newer Connect takes over.
+                    if (run != connectRun) { if (VpnState == "off") await Core.Disconnect(); return; }
                     VpnState = "on";
                     ConnectedSince = DateTime.Now;
                     ConnectedName = c.Name;
@@ -425,6 +429,7 @@ public partial class AppModel : ObservableObject
                 // error is dropped and the next one is tried.
                 if (candidates.Count == 1) { VpnState = "off"; VpnError = e.Message; return; }
             }
+            if (run != connectRun) { if (VpnState == "off") await Core.Disconnect(); return; }
             // Reached when the probe fails or a candidate throws, so the half-started chain is
             // stopped before the next try.
             await Core.Disconnect();                        // пусто – следующая цепь
@@ -458,6 +463,7 @@ public partial class AppModel : ObservableObject
 
     public async Task Disconnect()
     {
+        connectRun++;
         await Core.Disconnect();
         VpnState = "off";
         ConnectedSince = null;
@@ -482,8 +488,8 @@ public partial class AppModel : ObservableObject
     {
         if (error) Error = text;
         else Message = text;
-        // The timer clears both texts after 4 s whichever one was set, so an older timer can also
-        // clear a newer message.
-        Avalonia.Threading.DispatcherTimer.RunOnce(() => { Message = null; Error = null; }, TimeSpan.FromSeconds(4));
+        // The timer clears both texts after 4 s whichever one was set, unless a newer text came meanwhile.
+        var shown = (Message, Error);
+        Avalonia.Threading.DispatcherTimer.RunOnce(() => { if ((Message, Error) == shown) { Message = null; Error = null; } }, TimeSpan.FromSeconds(4));
     }
 }

@@ -15,6 +15,7 @@ namespace QuareVik;
 public partial class MainWindow : Window
 {
     private AppModel Model => (AppModel)DataContext!;
+    private IDisposable? hideTimer;
 
     public MainWindow()
     {
@@ -54,7 +55,8 @@ public partial class MainWindow : Window
     private void AutoHide()
     {
         if (Model.Message is null && Model.Error is null) return;
-        // The four-second timer clears both Message and Error together.
-        DispatcherTimer.RunOnce(() => { Model.Message = null; Model.Error = null; }, TimeSpan.FromSeconds(4));
+        // The four-second timer clears both Message and Error together; a newer one replaces it.
+        hideTimer?.Dispose();
+        hideTimer = DispatcherTimer.RunOnce(() => { Model.Message = null; Model.Error = null; }, TimeSpan.FromSeconds(4));
     }
 }

@@ -115,6 +115,13 @@ public class JobTests
         await m.Disconnect();
         Assert.Equal("off", m.VpnState);
         Assert.Null(m.ConnectedSince);
+
+        // A disconnect while the attempt runs keeps it off, in the model and in the core.
+        var connecting = m.Connect();
+        await m.Disconnect();
+        await connecting;
+        Assert.Equal("off", m.VpnState);
+        Assert.Equal("off", (await Core.Status())!.state);
     }
 
     [Fact]
