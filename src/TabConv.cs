@@ -1,6 +1,3 @@
-using System.Net.Http;
-using System.Text.Json;
-using Avalonia;
 using Avalonia.Data.Converters;
 
 namespace QuareVik;

@@ -5,7 +5,6 @@
  * with defaults, so a reply that omits those fields still yields those values. The list properties
  * start empty rather than null.
  */
-using System.Text.Json.Serialization;
 
 namespace QuareVik;
 

@@ -5,8 +5,6 @@
  * or a temp log file, and install or check for updates.
  */
 using System;
-using System.CodeDom.Compiler;
-using System.Diagnostics.CodeAnalysis;
 using System.IO;
 using Avalonia.Controls;
 using Avalonia.Interactivity;
