@@ -26,7 +26,7 @@ public static class Api
         // The path is appended to Base by plain concatenation, so callers pass paths that start
         // with a slash and escape query values themselves, as TgPoll does.
         var r = new HttpRequestMessage(method ?? HttpMethod.Get, Base + path);
-        r.Headers.UserAgent.ParseAdd("QuareVik/1.0.2 Windows");
+        r.Headers.UserAgent.ParseAdd($"QuareVik/{Store.AppVersion} Windows");
         r.Headers.Add("X-Hwid", Store.Hwid);
         r.Headers.Add("X-Device-Os", "Windows");
         r.Headers.Add("X-Ver-Os", Store.OsVersion);

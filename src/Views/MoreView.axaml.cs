@@ -55,7 +55,7 @@ public partial class MoreView : UserControl
         }
         else
         {
-            VersionText.Text = "Версия 1.0.2 — самая свежая";
+            VersionText.Text = $"Версия {Store.AppVersion} — самая свежая";
             UpdateNotes.Text = "";
             UpdateBtn.Content = "Проверить обновление";
             UpdateBtn.IsEnabled = true;

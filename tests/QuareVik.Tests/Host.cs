@@ -45,7 +45,7 @@ public static class Host
         Stand.Tokens.Clear();
         Stand.TgKeys.Clear();
         Stand.Orders.Clear();
-        Stand.VersionCode = 10002;
+        Stand.VersionCode = Store.AppBuild;
         Store.Token = null;
         Store.SelectedServer = "";
         Store.LastGood = null;
