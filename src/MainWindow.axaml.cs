@@ -46,8 +46,8 @@ public partial class MainWindow : Window
         foreach (var b in Tabs.Children.OfType<Button>())
         {
             // With Tab 2, only the button tagged "2" keeps the "active" class.
-            var idx = b.Tag is string t && int.Parse(t) == Model.Tab;
-            b.Classes.Set("active", idx);
+            var active = b.Tag is string t && int.Parse(t) == Model.Tab;
+            b.Classes.Set("active", active);
         }
     }
 

@@ -67,7 +67,7 @@ public partial class Updater : ObservableObject
             await using (var fs = File.OpenRead(path))
             {
                 var head = new byte[2];
-                if (await fs.ReadAsync(head) < 2 || head[0] != (byte)'M' || head[1] != (byte)'Z' || fs.Length < 1_000_000)
+                if (await fs.ReadAsync(head) < 2 || head[0] != 'M' || head[1] != 'Z' || fs.Length < 1_000_000)
                     throw new Exception("сервер отдал не установщик Windows");
             }
             Progress = 95;

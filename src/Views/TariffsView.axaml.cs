@@ -53,13 +53,12 @@ public partial class TariffsView : UserControl
         DeviceChips.Children.Clear();
         foreach (var d in devs)
         {
-            var dd = d;
-            var b = new Button { Content = dd.ToString() };
+            var b = new Button { Content = d.ToString() };
             b.Classes.Add("sm");
-            b.Classes.Add(dd == devices ? "primary" : "secondary");
-            b.Tag = dd;
+            b.Classes.Add(d == devices ? "primary" : "secondary");
+            b.Tag = d;
             // Re-runs the full Render, because the package list is filtered by devices.
-            b.Click += (_, _) => { devices = dd; Render(); };
+            b.Click += (_, _) => { devices = d; Render(); };
             DeviceChips.Children.Add(b);
         }
         // Only packages for the selected device count, shortest first.
@@ -75,19 +74,17 @@ public partial class TariffsView : UserControl
         IntervalChips.Children.Clear();
         foreach (var (label, isYear) in new[] { ("Помесячно", false), ("На год · дешевле", true) })
         {
-            var y = isYear;
             var b = new Button { Content = label };
             b.Classes.Add("sm");
-            b.Classes.Add(y == yearly ? "primary" : "secondary");
+            b.Classes.Add(isYear == yearly ? "primary" : "secondary");
             // Only the card section is rebuilt, because the packages do not depend on the
             // interval.
-            b.Click += (_, _) => { yearly = y; RenderStripe(); };
+            b.Click += (_, _) => { yearly = isYear; RenderStripe(); };
             IntervalChips.Children.Add(b);
         }
         TierList.Children.Clear();
         var tiers = m.StripeTiers.OrderBy(x => x.devices).ToList();
-        var n = tiers.Count;
-        for (var i = 0; i < n; i++)
+        for (var i = 0; i < tiers.Count; i++)
         {
             var t = tiers[i];
             var price = yearly ? t.yearly : t.monthly;
@@ -100,9 +97,8 @@ public partial class TariffsView : UserControl
             var buy = new Button { Content = m.StripeTrial > 0 ? "Попробовать бесплатно" : "Подписаться" };
             buy.Classes.Add("primary"); buy.Classes.Add("sm");
             buy.VerticalAlignment = Avalonia.Layout.VerticalAlignment.Center;
-            var tier = t;
             // The interval is read from the field when the button is clicked.
-            buy.Click += async (_, _) => await Model.SubscribeStripe(tier.devices, yearly ? "year" : "month");
+            buy.Click += async (_, _) => await Model.SubscribeStripe(t.devices, yearly ? "year" : "month");
             var row = new Grid { ColumnDefinitions = new ColumnDefinitions("*,Auto") };
             row.Children.Add(info);
             Grid.SetColumn(buy, 1);
