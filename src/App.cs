@@ -125,7 +125,7 @@ public class App : Application
                 var uri = new Uri(arg);
                 if (uri.Host == "auth")
                 {
-                    string? token = System.Web.HttpUtility.ParseQueryString(uri.Query)["token"];
+                    string? token = HttpUtility.ParseQueryString(uri.Query)["token"];
                     if (token != null) model.SignInWithToken(token);
                 }
             }

@@ -15,7 +15,7 @@ internal static class Store
 
     private static readonly string Dir = Path.Combine(
         Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "QuareVik");
-    private static readonly string File = Path.Combine(Dir, "settings.json");
+    private static readonly string SettingsFile = Path.Combine(Dir, "settings.json");
 
     private static JsonObject data = Load();
 
@@ -25,8 +25,8 @@ internal static class Store
     {
         try
         {
-            if (System.IO.File.Exists(File))
-                return JsonNode.Parse(System.IO.File.ReadAllText(File)) as JsonObject ?? new JsonObject();
+            if (File.Exists(SettingsFile))
+                return JsonNode.Parse(File.ReadAllText(SettingsFile)) as JsonObject ?? new JsonObject();
         }
         catch { }
         return new JsonObject();
@@ -35,7 +35,7 @@ internal static class Store
     private static void Save()
     {
         Directory.CreateDirectory(Dir);
-        System.IO.File.WriteAllText(File, data.ToJsonString(new JsonSerializerOptions { WriteIndented = true }));
+        File.WriteAllText(SettingsFile, data.ToJsonString(new JsonSerializerOptions { WriteIndented = true }));
     }
 
     public static string? Get(string key) => data[key]?.GetValue<string>();
