@@ -16,7 +16,7 @@ public class CoreStatus
     public string? error { get; set; }
 }
 
-internal class CoreResponse { public bool ok { get; set; } public string? error { get; set; } public CoreStatus? status { get; set; } public System.Collections.Generic.List<string>? lines { get; set; } }
+internal class CoreResponse { public bool ok { get; set; } public string? error { get; set; } public CoreStatus? status { get; set; } public List<string>? lines { get; set; } }
 
 // Клиент службы через именованный канал.
 public static class Core
@@ -31,8 +31,8 @@ public static class Core
         if (Mock)
         {
             string j = JsonSerializer.Serialize(req);
-            string cmd = JsonSerializer.Deserialize<System.Collections.Generic.Dictionary<string, object>>(j)!["cmd"].ToString()!;
-            if (cmd == "connect") { mock = new() { state = "connecting", version = "mock" }; await Task.Delay(1500); mock = new() { state = "on", since = DateTime.UtcNow, server = JsonSerializer.Deserialize<System.Collections.Generic.Dictionary<string, object>>(j)!["name"].ToString(), version = "mock" }; }
+            string cmd = JsonSerializer.Deserialize<Dictionary<string, object>>(j)!["cmd"].ToString()!;
+            if (cmd == "connect") { mock = new() { state = "connecting", version = "mock" }; await Task.Delay(1500); mock = new() { state = "on", since = DateTime.UtcNow, server = JsonSerializer.Deserialize<Dictionary<string, object>>(j)!["name"].ToString(), version = "mock" }; }
             else if (cmd == "disconnect") mock = new() { state = "off", version = "mock" };
             return new() { ok = true, status = mock, lines = new() { "mock core" } };
         }
@@ -68,7 +68,7 @@ public static class Core
         if (!r.ok) throw new Exception(r.error ?? "Обновление не запустилось");
     }
 
-    public static async Task<System.Collections.Generic.List<string>> Log()
+    public static async Task<List<string>> Log()
     {
         try { return (await Send(new { cmd = "log" }, 20000)).lines ?? new(); } catch { return new(); }
     }
